@@ -31,7 +31,7 @@ namespace VPN.SharedUI
 
         /// <summary>
         /// Non-digit characters are removed before parsing, so "10 80" becomes 1080 and "-1"
-        /// becomes 1. The accepted range is 1080 to 65536.
+        /// becomes 1. The accepted range is 1080 to 65535.
         /// </summary>
         async void ChangeButton_Click(object sender, RoutedEventArgs e)
         {
@@ -57,7 +57,7 @@ namespace VPN.SharedUI
                 SOCKS5Box.Focus();
                 return;
             }
-            if (socks5Port < 1080 || socks5Port > 65536)
+            if (socks5Port < 1080 || socks5Port > 65535)
             {
                 VPNApp.ShowErrorDialog(Strings.SocksPortScreenInvalidSOCKS5PortDialogErrorText);
                 SOCKS5Box.Focus();
@@ -79,7 +79,7 @@ namespace VPN.SharedUI
                 SOCKS4Box.Focus();
                 return;
             }
-            if (socks4Port < 1080 || socks4Port > 65536)
+            if (socks4Port < 1080 || socks4Port > 65535)
             {
                 VPNApp.ShowErrorDialog(Strings.SocksPortScreenInvalidSOCKS4PortDialogErrorText);
                 SOCKS4Box.Focus();
