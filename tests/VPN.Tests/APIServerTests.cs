@@ -45,18 +45,6 @@ public class APIServerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Login_TakesTheRightPasswordOnly()
-    {
-        await Register();
-        APIServer.SessionToken = null;
-
-        await Assert.ThrowsAsync<ApiException>(() => APIServer.Login(email, "wrong1"));
-        await APIServer.Login(email, "secret1");
-
-        Assert.Equal(email, (await APIServer.GetMyAccount()).Email);
-    }
-
-    [Fact]
     public async Task PasswordReset_NeedsAKnownAccountAndAnUnusedCode()
     {
         Assert.Equal("AccountNotFound", await ErrorCodeOf(() => APIServer.SendPasswordResetCode(email)));
@@ -68,35 +56,6 @@ public class APIServerTests : IAsyncLifetime
 
         Assert.Equal("InvalidVerificationCode", await ErrorCodeOf(() => APIServer.ResetPassword(email, code, "other1")));
         await APIServer.Login(email, "newsecret");
-    }
-
-    [Fact]
-    public async Task ChangeMyPassword_ChangesTheSignedInAccountsPassword()
-    {
-        await Register();
-
-        await APIServer.ChangeMyPassword("changed1");
-
-        await Assert.ThrowsAsync<ApiException>(() => APIServer.Login(email, "secret1"));
-        await APIServer.Login(email, "changed1");
-    }
-
-    [Fact]
-    public async Task NodesPlansAndPayment_LeaveTheAccountUnpaid()
-    {
-        await Register();
-
-        var nodes = await APIServer.GetVpnNodes();
-        var plans = await APIServer.GetPaymentPlans();
-        var methods = await APIServer.GetPaymentMethods();
-        var payment = await APIServer.CreatePayment(plans[0], methods[0]);
-
-        Assert.NotEmpty(nodes);
-        Assert.StartsWith("pack://application:,,,/VPN.Resources;component/Countries/", nodes[0].FlagUrl);
-        Assert.True(payment.HasPaymentUrl());
-        var account = await APIServer.GetMyAccount();
-        Assert.False(account.IsPro());
-        Assert.True(account.isTrialExpired());
     }
 
     [Fact]

@@ -147,6 +147,7 @@ public class VPNAppTests : IAsyncLifetime
         VPNApp.ConnectionManager.ConnectionStateChanged += states.Add;
 
         var nodes = await VPNApp.LocationsManager.GetNodeList();
+        Assert.StartsWith("pack://application:,,,/VPN.Resources;component/Countries/", nodes[1].FlagUrl);
         VPNApp.ConnectionManager.SelectNode(nodes[1]);
         var connecting = VPNApp.StartConnection();
         Assert.True(VPNApp.IsConnecting);
