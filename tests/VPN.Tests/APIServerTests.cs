@@ -21,10 +21,10 @@ public class APIServerTests : IAsyncLifetime
 
     public async Task DisposeAsync() => await server.DisposeAsync();
 
-    async Task Register(string password = "secret1")
+    async Task Register()
     {
         await APIServer.SendRegistrationCode(email);
-        await APIServer.Register(email, password, server.LastCodeSentTo("registration", email));
+        await APIServer.Register(email, "secret1", server.LastCodeSentTo("registration", email));
     }
 
     static async Task<string> ErrorCodeOf(Func<Task> call) => (await Assert.ThrowsAsync<ApiException>(call)).ErrorCode;

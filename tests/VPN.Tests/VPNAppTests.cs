@@ -55,10 +55,10 @@ public class VPNAppTests : IAsyncLifetime
             "https://tos.example/", "https://privacy.example/");
     }
 
-    async Task SignUp(string password = "secret1")
+    async Task SignUp()
     {
         await VPNApp.AccountManager.SendRegistrationCode(email);
-        await VPNApp.AccountManager.Register(email, password, accountServer.LastCodeSentTo("registration", email));
+        await VPNApp.AccountManager.Register(email, "secret1", accountServer.LastCodeSentTo("registration", email));
     }
 
     /// <summary>
