@@ -26,6 +26,11 @@ public class VPNAppTests : IAsyncLifetime
         service = new VpnServiceStandIn("--port", "0");
         await service.StartAsync();
         await StartWith(await StandIns.StartAccountServer());
+
+        // Lets Start's background reading of the service's state land before the test acts.
+        var stateRead = new TaskCompletionSource();
+        VPNApp.ConnectionManager.ConnectionStateChanged += state => stateRead.TrySetResult();
+        await stateRead.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     public async Task DisposeAsync()
@@ -33,7 +38,10 @@ public class VPNAppTests : IAsyncLifetime
         VPNApp.Stop();
         await accountServer.DisposeAsync();
         await service.DisposeAsync();
-        Directory.Delete(settingsFolder, true);
+        if (Directory.Exists(settingsFolder))
+        {
+            Directory.Delete(settingsFolder, true);
+        }
         CultureInfo.CurrentUICulture = CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.InvariantCulture;
     }
 

@@ -55,17 +55,7 @@ public class ConnectionManager
         SelectedNode = node;
     }
 
-    public async Task EnableGlobalRouting(bool enabled)
-    {
-        try
-        {
-            await Post("global-routing", new { enabled });
-        }
-        catch (Exception ex)
-        {
-            ExceptionManager.CaptureException(ex);
-        }
-    }
+    public Task EnableGlobalRouting(bool enabled) => ExceptionManager.CaptureAsync(() => Post("global-routing", new { enabled }));
 
     /// <summary>
     /// False when the service refuses the ports; the ports are saved once it takes them.

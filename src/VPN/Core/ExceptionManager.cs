@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Sentry;
 
 namespace VPN.Core;
@@ -14,6 +15,21 @@ public static class ExceptionManager
     public static void CaptureExceptionWithExtraData(Exception ex, object extra) => SentrySdk.CaptureException(ex, scope => AddExtra(scope, extra));
 
     public static void CaptureMessage(string text, object extra) => SentrySdk.CaptureMessage(text, scope => AddExtra(scope, extra));
+
+    /// <summary>
+    /// Runs the call and captures its failure instead of throwing it.
+    /// </summary>
+    internal static async Task CaptureAsync(Func<Task> call)
+    {
+        try
+        {
+            await call();
+        }
+        catch (Exception ex)
+        {
+            CaptureException(ex);
+        }
+    }
 
     static void AddExtra(Scope scope, object extra)
     {

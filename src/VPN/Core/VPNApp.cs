@@ -43,12 +43,12 @@ public static class VPNApp
         TermsOfServiceUrl = termsOfServiceUrl;
         PrivacyPolicyUrl = privacyPolicyUrl;
         SettingsManager = SettingsManager.Load(settingsFolderName);
-        SelectLanguage(SettingsManager.LanguageCode);
+        ApplyLanguage(SettingsManager.LanguageCode);
         AccountManager = new AccountManager(SettingsManager, buildNumber);
         ConnectionManager = new ConnectionManager(localServicePort, SettingsManager);
         LocationsManager = new LocationsManager();
         Running = new CancellationTokenSource();
-        _ = RunInBackground(localServiceName, Running.Token);
+        _ = RunInBackground(AccountManager, ConnectionManager, localServiceName, Running.Token);
     }
 
     /// <summary>
@@ -63,18 +63,22 @@ public static class VPNApp
         }
     }
 
-    static async Task RunInBackground(string localServiceName, CancellationToken stop)
+    /// <summary>
+    /// Works on the managers of the Start that began it, so that it never touches those of a later
+    /// Start.
+    /// </summary>
+    static async Task RunInBackground(AccountManager accountManager, ConnectionManager connectionManager, string localServiceName, CancellationToken stop)
     {
         if (APIServer.SessionToken != null)
         {
-            await CaptureAsync(AccountManager.RefreshAccount);
+            await ExceptionManager.CaptureAsync(accountManager.RefreshAccount);
         }
-        await CaptureAsync(AccountManager.CheckForAppUpdate);
+        await ExceptionManager.CaptureAsync(accountManager.CheckForAppUpdate);
 
         try
         {
-            await ConnectionManager.ReadState();
-            ConnectionManager.RaiseConnectionStateChanged();
+            await connectionManager.ReadState();
+            connectionManager.RaiseConnectionStateChanged();
         }
         catch (HttpRequestException)
         {
@@ -84,9 +88,9 @@ public static class VPNApp
         while (!stop.IsCancellationRequested)
         {
             await Task.Delay(1000);
-            if (ConnectionManager.IsConnected && !stop.IsCancellationRequested)
+            if (connectionManager.IsConnected && !stop.IsCancellationRequested)
             {
-                ConnectionManager.RaiseConnectionTimeChanged();
+                connectionManager.RaiseConnectionTimeChanged();
             }
         }
     }
@@ -121,7 +125,7 @@ public static class VPNApp
         catch (Exception ex)
         {
             ExceptionManager.CaptureException(ex);
-            await CaptureAsync(ConnectionManager.ReadState);
+            await ExceptionManager.CaptureAsync(ConnectionManager.ReadState);
         }
         IsConnecting = false;
         ConnectionManager.RaiseConnectionStateChanged();
@@ -145,6 +149,11 @@ public static class VPNApp
     {
         SettingsManager.LanguageCode = code;
         SettingsManager.Save();
+        ApplyLanguage(code);
+    }
+
+    static void ApplyLanguage(string code)
+    {
         CultureInfo.CurrentUICulture = CultureInfo.DefaultThreadCurrentUICulture =
             string.IsNullOrEmpty(code) ? CultureInfo.InstalledUICulture : new CultureInfo(code);
     }
@@ -182,18 +191,6 @@ public static class VPNApp
         try
         {
             action();
-        }
-        catch (Exception ex)
-        {
-            ExceptionManager.CaptureException(ex);
-        }
-    }
-
-    static async Task CaptureAsync(Func<Task> call)
-    {
-        try
-        {
-            await call();
         }
         catch (Exception ex)
         {
