@@ -196,15 +196,10 @@ public partial class App : Application
 
         var api_urls = new List<string>();
         api_urls.Add("https://www.api1.example");
-        api_urls.Add("http://www.api1.example");
         api_urls.Add("https://www.api2.example");
-        api_urls.Add("http://www.api2.example");
         api_urls.Add("https://www.api3.example");
-        api_urls.Add("http://www.api3.example");
         api_urls.Add("https://www.api4.example");
-        api_urls.Add("http://www.api4.example");
         api_urls.Add("https://www.api5.example");
-        api_urls.Add("http://www.api5.example");
 
         APIServer.Init(api_urls, versionName, buildNo);
         VPNApp.Start("ZalviTec", versionName, version.Build, LOCAL_SERVICE_NAME, LOCAL_SERVICE_FILENAME, 33333, "ZalviTec", "https://www.zalvitec.example/tos/", 

@@ -55,13 +55,14 @@ public sealed class AccountServer : IAsyncDisposable
     public string Url => app.Urls.First();
 
     /// <summary>
-    /// Takes the command line: --urls (http://127.0.0.1:80 when absent) and --LatestVersion, the
+    /// Takes the command line: --urls (https://127.0.0.1:443 when absent) and --LatestVersion, the
     /// newest app version that it names (none when absent).
     /// </summary>
     public AccountServer(params string[] args)
     {
         var builder = WebApplication.CreateSlimBuilder(args);
-        builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "http://127.0.0.1:80");
+        builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "https://127.0.0.1:443");
+        builder.WebHost.UseKestrelHttpsConfiguration();
         app = builder.Build();
         var latestVersion = app.Configuration["LatestVersion"];
 
