@@ -300,8 +300,8 @@ namespace VPN.SharedUI
 
         /// <summary>
         /// Every step runs in order and each check stops at the first failure: email, code,
-        /// password length, then confirmation. Only an ApiException is caught here. Its known error
-        /// codes show their own dialog and return. Any other failure that reaches the end gets the
+        /// password length, then confirmation. An ApiException with a known error code shows its own
+        /// dialog and returns. Any other failure, thrown or not, reaches the end and gets the
         /// generic failure dialog.
         /// </summary>
         private async void ChangePasswordButton_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -410,6 +410,10 @@ namespace VPN.SharedUI
                         this.VerificationCodeBox.Focus();
                         return;
                 }
+            }
+            catch (Exception ex)
+            {
+                ExceptionManager.CaptureException(ex);
             }
             finally
             {

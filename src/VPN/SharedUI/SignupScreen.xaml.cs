@@ -178,8 +178,9 @@ namespace VPN.SharedUI
             // restores the title, so about 61 seconds pass before the button is enabled again.
             SendCodeCooldownInSec = 60;
 
-            // Each call creates a new timer. StopSendCodeTimer only stops the one currently
-            // referenced.
+            // Each call creates a new timer, so one still running from the last cooldown is stopped
+            // first.
+            SendCodeTimer?.Stop();
             SendCodeTimer = new DispatcherTimer();
             SendCodeTimer.Tick += SendCodeTimer_Tick;
             SendCodeTimer.Interval = new TimeSpan(0, 0, 1);
