@@ -17,6 +17,21 @@ public static class ExceptionManager
     public static void CaptureMessage(string text, object extra) => SentrySdk.CaptureMessage(text, scope => AddExtra(scope, extra));
 
     /// <summary>
+    /// Runs the action and captures its failure instead of throwing it.
+    /// </summary>
+    internal static void Capture(Action action)
+    {
+        try
+        {
+            action();
+        }
+        catch (Exception ex)
+        {
+            CaptureException(ex);
+        }
+    }
+
+    /// <summary>
     /// Runs the call and captures its failure instead of throwing it.
     /// </summary>
     internal static async Task CaptureAsync(Func<Task> call)

@@ -59,7 +59,7 @@ public static class VPNApp
         Running?.Cancel();
         if (ConnectionManager != null && !ConnectionManager.IsDisconnected)
         {
-            Capture(() => Task.Run(ConnectionManager.Disconnect).Wait(TimeSpan.FromSeconds(5)));
+            ExceptionManager.Capture(() => Task.Run(ConnectionManager.Disconnect).Wait(TimeSpan.FromSeconds(5)));
         }
     }
 
@@ -99,7 +99,7 @@ public static class VPNApp
     /// The service doesn't answer: the app's own exe, started again elevated, starts it, or
     /// installs it first (App.OnStartup's service commands).
     /// </summary>
-    static void StartLocalService(string localServiceName) => Capture(() =>
+    static void StartLocalService(string localServiceName) => ExceptionManager.Capture(() =>
     {
         var command = LocalServiceManager.IsLocalServiceInstalled(localServiceName) ? "start-service" : "install-service";
         Process.Start(new ProcessStartInfo(Environment.ProcessPath, command) { UseShellExecute = true, Verb = "runas" });
@@ -184,17 +184,5 @@ public static class VPNApp
     static void ShowDialog(string text, string caption, MessageBoxImage image)
     {
         MessageBox.Show(Application.Current.MainWindow, text, caption, MessageBoxButton.OK, image);
-    }
-
-    static void Capture(Action action)
-    {
-        try
-        {
-            action();
-        }
-        catch (Exception ex)
-        {
-            ExceptionManager.CaptureException(ex);
-        }
     }
 }
