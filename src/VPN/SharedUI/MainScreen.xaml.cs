@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
-using System.Windows.Navigation;
 using VPN.API;
 using VPN.Core;
 using VPN.Resources;
@@ -109,8 +108,7 @@ namespace VPN.SharedUI
         /// </summary>
         private void ClearNavigationHistory()
         {
-            JournalEntry entry;
-            while ((entry = NavigationService.RemoveBackEntry()) != null)
+            while (NavigationService.RemoveBackEntry() != null)
             {
             }
         }

@@ -640,7 +640,7 @@ namespace VPN.SharedUI
             var email = this.EmailBox.Text.Trim();
             // Surrounding spaces are trimmed from the password before it is sent, both here and
             // when a password is set on the reset screens.
-            var password = this.PasswordBox.Password.Trim(); ;
+            var password = this.PasswordBox.Password.Trim();
 
             if (string.IsNullOrEmpty(email))
             {
@@ -691,8 +691,6 @@ namespace VPN.SharedUI
                 // focus after the dialog closes. The finally block re-enables them again, which
                 // has no further effect.
                 SetEnabledState();
-
-                var errCode = ex.ErrorCode;
 
                 System.Windows.MessageBox.Show(
                        System.Windows.Application.Current.MainWindow,

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using System.Windows.Navigation;
 using VPN.Core;
 using VPN.Resources;
 
@@ -61,8 +60,7 @@ namespace VPN.SharedUI
             EmailBox.Focus();
 
             // Remove all back navigation entries when reaching signup screen
-            JournalEntry entry;
-            while ((entry = NavigationService.RemoveBackEntry()) != null) ;
+            while (NavigationService.RemoveBackEntry() != null) ;
         }
 
         void SendCodeButton_Click(object sender, RoutedEventArgs e)

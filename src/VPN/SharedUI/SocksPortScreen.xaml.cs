@@ -50,8 +50,7 @@ namespace VPN.SharedUI
             int socks5Port;
             // Parsing can still fail on digits alone when the value overflows int, for example a
             // long run of nines.
-            var socks5PortParsed = int.TryParse(socks5Value, out socks5Port);
-            if (!socks5PortParsed)
+            if (!int.TryParse(socks5Value, out socks5Port))
             {
                 VPNApp.ShowErrorDialog(Strings.SocksPortScreenInvalidSOCKS5PortDialogErrorText);
                 SOCKS5Box.Focus();
@@ -72,8 +71,7 @@ namespace VPN.SharedUI
             }
 
             int socks4Port;
-            var socks4PortParsed = int.TryParse(socks4Value, out socks4Port);
-            if (!socks4PortParsed)
+            if (!int.TryParse(socks4Value, out socks4Port))
             {
                 VPNApp.ShowErrorDialog(Strings.SocksPortScreenInvalidSOCKS4PortDialogErrorText);
                 SOCKS4Box.Focus();
