@@ -41,7 +41,7 @@ namespace VPN.SharedUI
             VPNApp.AccountManager.AccountChanged += AccountManager_AccountChanged;
             VPNApp.AccountManager.NewVersionAvailable += AccountManager_NewVersionAvailable;
             VPNApp.ConnectionManager.ConnectionStateChanged += ConnectionManager_ConnectionStateChanged;
-            VPNApp.ConnectionManager.ConnectionTimeChanged += ConnectionManager_ConnectionStartDateChanged;
+            VPNApp.ConnectionManager.ConnectionTimeChanged += ConnectionManager_ConnectionTimeChanged;
 
             BindData();
         }
@@ -51,14 +51,14 @@ namespace VPN.SharedUI
             VPNApp.AccountManager.AccountChanged -= AccountManager_AccountChanged;
             VPNApp.AccountManager.NewVersionAvailable -= AccountManager_NewVersionAvailable;
             VPNApp.ConnectionManager.ConnectionStateChanged -= ConnectionManager_ConnectionStateChanged;
-            VPNApp.ConnectionManager.ConnectionTimeChanged -= ConnectionManager_ConnectionStartDateChanged;
+            VPNApp.ConnectionManager.ConnectionTimeChanged -= ConnectionManager_ConnectionTimeChanged;
         }
 
         /// <summary>
         /// Every manager handler returns early when the page is not loaded, because a late event
         /// must not touch controls of a page that has been navigated away from.
         /// </summary>
-        private void ConnectionManager_ConnectionStartDateChanged(DateTime? date)
+        private void ConnectionManager_ConnectionTimeChanged(DateTime? date)
         {
             if (!IsLoaded)
             {

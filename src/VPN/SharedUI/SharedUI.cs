@@ -172,10 +172,10 @@ namespace VPN.SharedUI
         public ForgotPasswordScreen()
         {
             this.InitializeComponent();
-            this.Loaded += this.ChangePasswordScreen_Loaded;
+            this.Loaded += this.ForgotPasswordScreen_Loaded;
         }
 
-        private void ChangePasswordScreen_Loaded(object sender, System.Windows.RoutedEventArgs e)
+        private void ForgotPasswordScreen_Loaded(object sender, System.Windows.RoutedEventArgs e)
         {
             this.EmailBox.Focus();
         }
@@ -470,7 +470,7 @@ namespace VPN.SharedUI
 
             // The first row uses an empty language code. It is shown as selected when the stored
             // code is null or empty, which means the system display language.
-            var sampleItems = new List<LanguageListItem>()
+            var items = new List<LanguageListItem>()
             {
                 new LanguageListItem("Windows display language", "System Default", null, "", string.IsNullOrEmpty(languageCode)),
                 new LanguageListItem("Simplified Chinese", "简体中文", "cn", "zh-CN", (languageCode == "zh-CN")),
@@ -481,7 +481,7 @@ namespace VPN.SharedUI
                 new LanguageListItem("Russian", "Русский", "ru", "ru-RU", (languageCode == "ru-RU")),
             };
 
-            this.ItemListView.ItemsSource = sampleItems;
+            this.ItemListView.ItemsSource = items;
         }
 
         public class LanguageListItem

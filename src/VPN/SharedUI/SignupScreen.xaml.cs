@@ -154,9 +154,9 @@ namespace VPN.SharedUI
                 // reaches the generic failure dialog at the end.
                 return;
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                ExceptionManager.CaptureExceptionWithExtraData(ex1, new { email });
+                ExceptionManager.CaptureExceptionWithExtraData(ex, new { email });
             }
             finally
             {
@@ -332,11 +332,11 @@ namespace VPN.SharedUI
 
                 return;
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
                 SetEnabledState();
-                ExceptionManager.CaptureExceptionWithExtraData(ex1, new { email });
-                VPNApp.ShowUnexpectedErrorDialog(ex1.Message);
+                ExceptionManager.CaptureExceptionWithExtraData(ex, new { email });
+                VPNApp.ShowUnexpectedErrorDialog(ex.Message);
 
                 return;
             }
