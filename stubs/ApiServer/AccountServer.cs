@@ -67,12 +67,12 @@ public sealed class AccountServer : IAsyncDisposable
         var latestVersion = app.Configuration["LatestVersion"];
 
         app.MapPost("/auth/registration-code", (Request r) =>
-            accounts.ContainsKey(r.Email) ? Error("AccountAlreadyRegistered", "This e-mail is already registered.") : SendCode("registration", r.Email));
+            accounts.ContainsKey(r.Email) ? AlreadyRegistered() : SendCode("registration", r.Email));
         app.MapPost("/auth/password-reset-code", (Request r) =>
-            accounts.ContainsKey(r.Email) ? SendCode("reset", r.Email) : Error("AccountNotFound", "No account has this e-mail."));
+            accounts.ContainsKey(r.Email) ? SendCode("reset", r.Email) : AccountNotFound());
         app.MapPost("/auth/register", (Request r) =>
         {
-            if (accounts.ContainsKey(r.Email)) return Error("AccountAlreadyRegistered", "This e-mail is already registered.");
+            if (accounts.ContainsKey(r.Email)) return AlreadyRegistered();
             if (!UseCode("registration", r.Email, r.Code)) return InvalidCode();
             accounts[r.Email] = new StoredAccount { Email = r.Email, Password = r.Password };
             return NewSession(r.Email);
@@ -82,7 +82,7 @@ public sealed class AccountServer : IAsyncDisposable
                 ? NewSession(r.Email) : Error("InvalidCredentials", "The e-mail or password is wrong."));
         app.MapPost("/auth/reset-password", (Request r) =>
         {
-            if (!accounts.TryGetValue(r.Email, out var account)) return Error("AccountNotFound", "No account has this e-mail.");
+            if (!accounts.TryGetValue(r.Email, out var account)) return AccountNotFound();
             if (!UseCode("reset", r.Email, r.Code)) return InvalidCode();
             account.Password = r.Password;
             return Results.Ok(new { });
@@ -132,11 +132,11 @@ public sealed class AccountServer : IAsyncDisposable
     /// The last code that the e-mail stand-in "sent" to this address for the purpose
     /// ("registration" or "reset").
     /// </summary>
-    public string LastCodeSentTo(string purpose, string email) => codes.TryGetValue(purpose + ":" + email, out var sent) ? sent.Code : null;
+    public string LastCodeSentTo(string purpose, string email) => codes.TryGetValue(CodeKey(purpose, email), out var sent) ? sent.Code : null;
 
     IResult SendCode(string purpose, string email)
     {
-        var key = purpose + ":" + email;
+        var key = CodeKey(purpose, email);
         if (codes.TryGetValue(key, out var sent) && DateTime.UtcNow - sent.SentAt < TimeSpan.FromSeconds(60))
         {
             return Error("TooManyRequests", "Wait a minute before asking for another code.");
@@ -153,7 +153,7 @@ public sealed class AccountServer : IAsyncDisposable
     /// </summary>
     bool UseCode(string purpose, string email, string code)
     {
-        var key = purpose + ":" + email;
+        var key = CodeKey(purpose, email);
         return codes.TryGetValue(key, out var sent) && sent.Code == code && codes.TryUpdate(key, sent with { Code = null }, sent);
     }
 
@@ -169,6 +169,12 @@ public sealed class AccountServer : IAsyncDisposable
         var token = http.Headers.Authorization.ToString().Replace("Bearer ", "");
         return sessions.TryGetValue(token, out var email) ? action(accounts[email]) : Error("Unauthorized", "Sign in first.", 401);
     }
+
+    static string CodeKey(string purpose, string email) => purpose + ":" + email;
+
+    static IResult AlreadyRegistered() => Error("AccountAlreadyRegistered", "This e-mail is already registered.");
+
+    static IResult AccountNotFound() => Error("AccountNotFound", "No account has this e-mail.");
 
     static IResult InvalidCode() => Error("InvalidVerificationCode", "The verification code is wrong or used.");
 
